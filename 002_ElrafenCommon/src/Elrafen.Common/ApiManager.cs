@@ -8,7 +8,7 @@ namespace Elrafen.Common
 {
     public class ApiManager
     {
-        private string _baseUrl = "https://appapi.device-portal.example/";
+        private string _baseUrl = System.Environment.GetEnvironmentVariable("ELRAFEN_API_URL") ?? "https://appapi.device-portal.example/";
         public bool IsApiAccessible()
         {
             if (GetDeviceTypes() == null)
@@ -104,7 +104,7 @@ namespace Elrafen.Common
             var request = new RestRequest("/api/services/app/DiagnosticTool/SetScaleCalibration");
             request.Method = Method.POST;
 
-            request.AddQueryParameter("Authorization", token);
+            request.AddHeader("Authorization", "Bearer " + token);
             request.AddHeader("Content-type", "application/json");
             request.AddJsonBody(input);
 

@@ -17,10 +17,33 @@ namespace Elrafen.Common.Models
         public List<DeviceType> Result { get; set; }
         public bool Success { get; set; }
     }
-    public class Result
+    public class DeviceType
     {
-        public string type { get; set; }
-        public string name { get; set; }
+        public string Type { get; set; }
+        public string Name { get; set; }
+
+        public override string ToString()
+        {
+            return Name;
+        }
+    }
+    public class ApiDeviceInfo
+    {
+        public ApiDeviceInfoResult result { get; set; }
+        public bool success { get; set; }
+    }
+    public class ApiLoginResult
+    {
+        public ApiLoginResultDto result { get; set; }
+    }
+    public class ApiLoginResultDto
+    {
+        public string accessToken { get; set; }
+    }
+    public class ApiScaleCalibrationResult
+    {
+        public ScaleCalibrationResult Result { get; set; }
+        public bool Success { get; set; }
     }
     public class ApiDiagnosticVersionDto
     {
