@@ -896,7 +896,7 @@ namespace Serial_Communication_WPF
 
 		private void btnGsmDebugOff_Click(object sender, RoutedEventArgs e)
 		{
-			SendCommandCore("datadebugoff");
+			SendCommandCore("gsmdebugoff");
 		}
 
 		private void btnGetConfig_Click(object sender, RoutedEventArgs e)

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace Serial_Communication_WPF
+{
+	public partial class App : Application
+	{
+	}
+}
