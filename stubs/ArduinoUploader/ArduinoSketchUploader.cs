@@ -33,13 +33,11 @@ namespace ArduinoUploader
     {
         private readonly ArduinoSketchUploaderOptions _options;
         private readonly IArduinoUploaderLogger _logger;
-        private readonly IProgress<double> _progress;
 
         public ArduinoSketchUploader(ArduinoSketchUploaderOptions options, IArduinoUploaderLogger logger, IProgress<double> progress)
         {
             _options = options;
             _logger = logger;
-            _progress = progress;
         }
 
         public void UploadSketch()
@@ -54,7 +52,6 @@ namespace ArduinoUploader
             {
                 port.Open();
                 _logger.Info("Port " + _options.PortName + " opened.");
-                _progress?.Report(1);
             }
             _logger.Info("Port " + _options.PortName + " closed.");
         }
