@@ -58,12 +58,14 @@ namespace Elrafen.Common
             request.AddJsonBody(input);
 
             var result = client.Post(request);
+            if (result.ResponseStatus != ResponseStatus.Completed || result.ContentType == null || !result.ContentType.Contains("json"))
+                return BaseResult.GetNewError("Error: " + (result.ErrorMessage ?? result.StatusDescription), result.ErrorException);
 
             var parsedResult = JsonConvert.DeserializeObject<ApiSendDiagnosticLogResponse>(result.Content);
-            if (parsedResult.Success)
+            if (parsedResult != null && parsedResult.Success)
                 return BaseResult.GetNewSuccess("Success!");
             else
-                return BaseResult.GetNewError("Error: " + parsedResult.Result.Message);
+                return BaseResult.GetNewError("Error: " + (parsedResult?.Result?.Message ?? result.StatusDescription));
         }
         public string LoginBeeApi(ApiLoginInputModel input)
         {

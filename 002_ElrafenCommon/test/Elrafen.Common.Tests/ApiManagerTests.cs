@@ -83,7 +83,7 @@ namespace Elrafen.Common.Tests
         }
 
         [Fact]
-        public void SendLogSucceeds_AndAnEmptyLogGivesThePortalsReason()
+        public void SendLogSucceeds_AnEmptyLogGivesThePortalsReason_AndAnEmptyAnswerAnError()
         {
             var sent = new ApiManager().SendLog(new SendLogInput { UniqueId = DeviceId, Log = "Type -> V3S25\r\n" });
             Assert.True(sent.IsSuccess);
@@ -91,6 +91,19 @@ namespace Elrafen.Common.Tests
             var empty = new ApiManager().SendLog(new SendLogInput { UniqueId = DeviceId, Log = "" });
             Assert.True(empty.IsError);
             Assert.Equal("Error: The log is empty.", empty.Message);
+
+            var portalUrl = Environment.GetEnvironmentVariable("ELRAFEN_API_URL");
+            try
+            {
+                Environment.SetEnvironmentVariable("ELRAFEN_API_URL", portalUrl + "/missing/");
+                var notFound = new ApiManager().SendLog(new SendLogInput { UniqueId = DeviceId, Log = "Type -> V3S25\r\n" });
+                Assert.True(notFound.IsError);
+                Assert.Equal("Error: Not Found", notFound.Message);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("ELRAFEN_API_URL", portalUrl);
+            }
         }
 
         [Fact]

@@ -189,7 +189,7 @@ namespace Serial_Communication_WPF
 		{
 			try
 			{
-				if (serial.IsOpen) CloseConnection();
+				if (serial.IsOpen) ClosePort();
 
 				Debug("Connecting...");
 
@@ -589,6 +589,7 @@ namespace Serial_Communication_WPF
 			Log("Starting...");
 			var firmware = GetSelectedFirmWare();
 			var fileName = DownloadFirmware(firmware);
+			if (fileName == null) return;
 			Log("Downloading Firmware...");
 
 			var port = GetSelectedPortForFirmwareUpload();
@@ -678,17 +679,27 @@ namespace Serial_Communication_WPF
 
 			fileName = Path.Combine(location, fileName);
 
-			DownloadFile(firmware.DownloadLink, fileName);
+			if (!DownloadFile(firmware.DownloadLink, fileName)) return null;
 			Log("Firmware downloaded to " + fileName);
 			return fileName;
 		}
 
-		private void DownloadFile(string url, string file)
+		private bool DownloadFile(string url, string file)
 		{
-			using (var client = new WebClient())
+			try
 			{
-				client.DownloadFile(url, file);
+				using (var client = new WebClient())
+				{
+					client.DownloadFile(url, file);
+				}
 			}
+			catch (Exception ex)
+			{
+				MessageBox.Show(ex.Message, "Download", MessageBoxButton.OK, MessageBoxImage.Error);
+				return false;
+			}
+
+			return true;
 		}
 
 		private void UploadFirmaware(string fileName, string port, string logFile, ArduinoModel arduinoModel)
@@ -835,7 +846,7 @@ namespace Serial_Communication_WPF
 						if (result != null && result.Value)
 						{
 							var fileName = sfd.FileName;
-							DownloadFile(diagnistictVersion.Result.DownloadUrl, fileName);
+							if (!DownloadFile(diagnistictVersion.Result.DownloadUrl, fileName)) return;
 
 							MessageBox.Show("New version of the Diagnostic Tool was downloaded. Click on the downloaded file to install it.", "Diagnostic Tool Upgrade", MessageBoxButton.OK, MessageBoxImage.Asterisk);
 						}
@@ -862,7 +873,7 @@ namespace Serial_Communication_WPF
 			if (serial.IsOpen)
 			{
 				recieved_data = serial.ReadExisting();
-				Dispatcher.Invoke(DispatcherPriority.Send, new UpdateUiTextDelegate(WriteData), recieved_data);
+				Dispatcher.BeginInvoke(DispatcherPriority.Send, new UpdateUiTextDelegate(WriteData), recieved_data);
 			}
 		}
 
@@ -1023,7 +1034,7 @@ namespace Serial_Communication_WPF
 				if (result != null && result.Value)
 				{
 					var fileName = sfd.FileName;
-					DownloadFile(newVersionDownloadLink, fileName);
+					if (!DownloadFile(newVersionDownloadLink, fileName)) return;
 
 					MessageBox.Show(
 						"New version of the Diagnostic Tool was downloaded. Click on the downloaded file to install it.",
