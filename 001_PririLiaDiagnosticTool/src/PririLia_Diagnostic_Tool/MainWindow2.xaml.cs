@@ -35,7 +35,7 @@ namespace Serial_Communication_WPF
 
 		private readonly SerialPort serial = new SerialPort();
 
-		private string recieved_data;
+		private string received_data;
 		private string auth_token;
 
 		private string logfileName = "";
@@ -58,7 +58,7 @@ namespace Serial_Communication_WPF
 			tbComLog.HorizontalScrollBarVisibility = ScrollBarVisibility.Auto;
 
 			CheckForInternetConnection();
-			CheckDiagnosticTooVersion();
+			CheckDiagnosticToolVersion();
 
 			StartPingTimer();
 			SetCalibrateButton();
@@ -99,7 +99,7 @@ namespace Serial_Communication_WPF
 
 		private void LoadDeviceTypes()
 		{
-			deviceTypes = GeDeviceTypes();
+			deviceTypes = GetDeviceTypes();
 
 			if (deviceTypes != null)
 			{
@@ -202,13 +202,13 @@ namespace Serial_Communication_WPF
 				tbDeviceName.Text = "";
 				tbTenant.Text = "";
 
-				var i = cbSerialPorts.SelectedItem;
-				if (i == null) return;
-				if (!string.IsNullOrEmpty(i.ToString()))
+				var selectedPort = cbSerialPorts.SelectedItem;
+				if (selectedPort == null) return;
+				if (!string.IsNullOrEmpty(selectedPort.ToString()))
 				{
-					var comPort = new SerialCommunicationManager().GetDefaultConfig();
-					serial.PortName = i.ToString();
-					serial.BaudRate = comPort.BaudRate;
+					var config = new SerialCommunicationManager().GetDefaultConfig();
+					serial.PortName = selectedPort.ToString();
+					serial.BaudRate = config.BaudRate;
 					serial.Handshake = Handshake.None;
 					serial.Parity = Parity.None;
 					serial.DataBits = 8;
@@ -218,7 +218,7 @@ namespace Serial_Communication_WPF
 					serial.DtrEnable = false;
 					if (cbWakeUpSignal.IsChecked != null)
 						serial.DtrEnable = cbWakeUpSignal.IsChecked.Value;
-					serial.DataReceived += Recieve;
+					serial.DataReceived += Receive;
 					serial.Open();
 				}
 				else
@@ -288,12 +288,12 @@ namespace Serial_Communication_WPF
 			return false;
 		}
 
-		private bool IsSimIdValid(string deviceId)
+		private bool IsSimIdValid(string simId)
 		{
-			if (string.IsNullOrEmpty(deviceId))
+			if (string.IsNullOrEmpty(simId))
 				return false;
 
-			if (deviceId.Length == "89430103121060057919".Length)
+			if (simId.Length == "89430103121060057919".Length)
 				return true;
 
 			return false;
@@ -323,18 +323,18 @@ namespace Serial_Communication_WPF
 
 		private string ParseSimId(string text)
 		{
-			var deviceId = GetDataFromLog(text, "CCID", "->");
-			if (!IsSimIdValid(deviceId))
+			var simId = GetDataFromLog(text, "CCID", "->");
+			if (!IsSimIdValid(simId))
 			{
-				deviceId = GetDataFromLog(text, "IMEI", ":");
+				simId = GetDataFromLog(text, "IMEI", ":");
 			}
 
-			if (!IsSimIdValid(deviceId))
+			if (!IsSimIdValid(simId))
 			{
-				deviceId = GetDataFromLog(text, "IMEI", "=");
+				simId = GetDataFromLog(text, "IMEI", "=");
 			}
 
-			if (IsSimIdValid(deviceId)) return deviceId;
+			if (IsSimIdValid(simId)) return simId;
 			return string.Empty;
 		}
 
@@ -384,11 +384,11 @@ namespace Serial_Communication_WPF
 				var data = "";
 				if (log.Contains(key))
 				{
-					var location = log.IndexOf(key);
-					var location1 = log.IndexOf(separator, location);
-					var location2 = log.IndexOf(Environment.NewLine, location1);
+					var keyLocation = log.IndexOf(key);
+					var separatorLocation = log.IndexOf(separator, keyLocation);
+					var lineEndLocation = log.IndexOf(Environment.NewLine, separatorLocation);
 
-					data = log.Substring(location1 + separator.Length, location2 - location1);
+					data = log.Substring(separatorLocation + separator.Length, lineEndLocation - separatorLocation);
 					data = data.Trim();
 					if (data.Contains(" ")) data = "";
 				}
@@ -429,9 +429,9 @@ namespace Serial_Communication_WPF
 			if (retFirmware != null)
 			{
 				comBoxFirmware.Items.Clear();
-				foreach (var firmWare in retFirmware)
+				foreach (var firmware in retFirmware)
 				{
-					comBoxFirmware.Items.Add(firmWare);
+					comBoxFirmware.Items.Add(firmware);
 				}
 
 				comBoxFirmware.SelectedIndex = 0;
@@ -442,7 +442,7 @@ namespace Serial_Communication_WPF
 			return null;
 		}
 
-		private List<DeviceType> GeDeviceTypes()
+		private List<DeviceType> GetDeviceTypes()
 		{
 			var deviceTypesReturn = new ApiManager().GetDeviceTypes();
 
@@ -531,7 +531,7 @@ namespace Serial_Communication_WPF
 		{
 			var isValid = true;
 
-			if (GetSelectedFirmWare() == null)
+			if (GetSelectedFirmware() == null)
 			{
 				isValid = false;
 			}
@@ -550,7 +550,7 @@ namespace Serial_Communication_WPF
 			btnUploadFirmware.IsEnabled = isValid;
 		}
 
-		private Firmware GetSelectedFirmWare()
+		private Firmware GetSelectedFirmware()
 		{
 			if (comBoxFirmware.SelectedItem == null) return null;
 
@@ -587,18 +587,18 @@ namespace Serial_Communication_WPF
 			CloseConnection();
 
 			Log("Starting...");
-			var firmware = GetSelectedFirmWare();
+			var firmware = GetSelectedFirmware();
 			var fileName = DownloadFirmware(firmware);
 			if (fileName == null) return;
 			Log("Downloading Firmware...");
 
 			var port = GetSelectedPortForFirmwareUpload();
-			ShowHideElementsByFirmawareUploadAction(false);
-			await UploadFiermWareFromFile(fileName, port, firmware);
-			ShowHideElementsByFirmawareUploadAction(true);
+			ShowHideElementsByFirmwareUploadAction(false);
+			await UploadFirmwareFromFile(fileName, port, firmware);
+			ShowHideElementsByFirmwareUploadAction(true);
 		}
 
-		private void ShowHideElementsByFirmawareUploadAction(bool enabled)
+		private void ShowHideElementsByFirmwareUploadAction(bool enabled)
 		{
 			btnUploadFirmware.IsEnabled = enabled;
 			btnDownloadToDisk.IsEnabled = enabled;
@@ -608,10 +608,10 @@ namespace Serial_Communication_WPF
 			cbFirmwarePorts.IsEnabled = enabled;
 		}
 
-		private async Task UploadFiermWareFromFile(string fileName, string port, Firmware firmware)
+		private async Task UploadFirmwareFromFile(string fileName, string port, Firmware firmware)
 		{
-			var tabl = (TabItem)tabNavigation.Items[0];
-			tabl.IsEnabled = false;
+			var diagnosticTab = (TabItem)tabNavigation.Items[0];
+			diagnosticTab.IsEnabled = false;
 
 			try
 			{
@@ -645,7 +645,7 @@ namespace Serial_Communication_WPF
 
 				await Task.Run(() =>
 				{
-					UploadFirmaware(fileName, port, logfileName, arduinoModel);
+					UploadFirmware(fileName, port, logfileName, arduinoModel);
 				});
 
 				Log("Upload finished.");
@@ -656,7 +656,7 @@ namespace Serial_Communication_WPF
 				Log(ex.Message);
 			}
 
-			tabl.IsEnabled = true;
+			diagnosticTab.IsEnabled = true;
 		}
 
 		private void SendLogToSupport(string fileName)
@@ -702,7 +702,7 @@ namespace Serial_Communication_WPF
 			return true;
 		}
 
-		private void UploadFirmaware(string fileName, string port, string logFile, ArduinoModel arduinoModel)
+		private void UploadFirmware(string fileName, string port, string logFile, ArduinoModel arduinoModel)
 		{
 			var settings = new ArduinoSketchUploaderOptions
 			{
@@ -711,9 +711,9 @@ namespace Serial_Communication_WPF
 				ArduinoModel = arduinoModel
 			};
 
-			var u = new ArduinoSketchUploader(settings, new ArduinoUploaderLogger(logfileName), null);
+			var uploader = new ArduinoSketchUploader(settings, new ArduinoUploaderLogger(logFile), null);
 
-			u.UploadSketch();
+			uploader.UploadSketch();
 		}
 
 		private string GetFileNameFromUrl(string link)
@@ -768,7 +768,7 @@ namespace Serial_Communication_WPF
 
 		private void btnDownloadToDisk_Click(object sender, RoutedEventArgs e)
 		{
-			var firmware = GetSelectedFirmWare();
+			var firmware = GetSelectedFirmware();
 			if (firmware != null)
 				using (var folderBrowserDialog = new System.Windows.Forms.FolderBrowserDialog())
 				{
@@ -802,7 +802,7 @@ namespace Serial_Communication_WPF
 				var port = GetSelectedPortForFirmwareUpload();
 				if (!string.IsNullOrEmpty(file))
 				{
-					await UploadFiermWareFromFile(file, port, null);
+					await UploadFirmwareFromFile(file, port, null);
 				}
 			}
 		}
@@ -821,32 +821,32 @@ namespace Serial_Communication_WPF
 			}
 		}
 
-		private void CheckDiagnosticTooVersion()
+		private void CheckDiagnosticToolVersion()
 		{
-			var diagnistictVersion = new ApiManager().GetLatestDiagnosticTool();
-			if (diagnistictVersion.Success)
+			var diagnosticVersion = new ApiManager().GetLatestDiagnosticTool();
+			if (diagnosticVersion.Success)
 			{
-				var currnetVersion = new Version(Assembly.GetExecutingAssembly().GetName().Version.ToString());
-				var newVersion = new Version(diagnistictVersion.Result.Version);
-				var bigger = newVersion.CompareTo(currnetVersion);
+				var currentVersion = new Version(Assembly.GetExecutingAssembly().GetName().Version.ToString());
+				var newVersion = new Version(diagnosticVersion.Result.Version);
+				var bigger = newVersion.CompareTo(currentVersion);
 				if (bigger > 0)
 				{
 					var message = string.Format(
 						"New versions of the Diagnostic Tool {0} is available. Do you want to download it?",
-						diagnistictVersion.Result.Version, diagnistictVersion.Result.DownloadUrl);
+						diagnosticVersion.Result.Version, diagnosticVersion.Result.DownloadUrl);
 					btnDownloadNewVersion.Visibility = Visibility.Visible;
-					newVersionDownloadLink = diagnistictVersion.Result.DownloadUrl;
+					newVersionDownloadLink = diagnosticVersion.Result.DownloadUrl;
 					if (MessageBox.Show(message, "Diagnostic Tool Upgrade", MessageBoxButton.YesNo, MessageBoxImage.Exclamation) ==
 					    MessageBoxResult.Yes)
 					{
 						var sfd = new SaveFileDialog();
-						sfd.FileName = GetFileNameFromUrl(diagnistictVersion.Result.DownloadUrl);
+						sfd.FileName = GetFileNameFromUrl(diagnosticVersion.Result.DownloadUrl);
 						sfd.InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
 						var result = sfd.ShowDialog();
 						if (result != null && result.Value)
 						{
 							var fileName = sfd.FileName;
-							if (!DownloadFile(diagnistictVersion.Result.DownloadUrl, fileName)) return;
+							if (!DownloadFile(diagnosticVersion.Result.DownloadUrl, fileName)) return;
 
 							MessageBox.Show("New version of the Diagnostic Tool was downloaded. Click on the downloaded file to install it.", "Diagnostic Tool Upgrade", MessageBoxButton.OK, MessageBoxImage.Asterisk);
 						}
@@ -868,12 +868,12 @@ namespace Serial_Communication_WPF
 			Dispatcher.Invoke(DispatcherPriority.Send, new UpdateUiTextDelegate(WriteData), text);
 		}
 
-		private void Recieve(object sender, SerialDataReceivedEventArgs e)
+		private void Receive(object sender, SerialDataReceivedEventArgs e)
 		{
 			if (serial.IsOpen)
 			{
-				recieved_data = serial.ReadExisting();
-				Dispatcher.BeginInvoke(DispatcherPriority.Send, new UpdateUiTextDelegate(WriteData), recieved_data);
+				received_data = serial.ReadExisting();
+				Dispatcher.BeginInvoke(DispatcherPriority.Send, new UpdateUiTextDelegate(WriteData), received_data);
 			}
 		}
 
