@@ -395,7 +395,7 @@ namespace Serial_Communication_WPF
 
 				return data;
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
 				return "";
 			}
@@ -444,9 +444,7 @@ namespace Serial_Communication_WPF
 
 		private List<DeviceType> GetDeviceTypes()
 		{
-			var deviceTypesReturn = new ApiManager().GetDeviceTypes();
-
-			return deviceTypesReturn;
+			return new ApiManager().GetDeviceTypes();
 		}
 
 		private void BtnReconnect_Click(object sender, RoutedEventArgs e)
@@ -484,7 +482,7 @@ namespace Serial_Communication_WPF
 				img.EndInit();
 				image.Source = img;
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
 				image.Source = null;
 			}
@@ -826,14 +824,14 @@ namespace Serial_Communication_WPF
 			var diagnosticVersion = new ApiManager().GetLatestDiagnosticTool();
 			if (diagnosticVersion.Success)
 			{
-				var currentVersion = new Version(Assembly.GetExecutingAssembly().GetName().Version.ToString());
+				var currentVersion = Assembly.GetExecutingAssembly().GetName().Version;
 				var newVersion = new Version(diagnosticVersion.Result.Version);
 				var bigger = newVersion.CompareTo(currentVersion);
 				if (bigger > 0)
 				{
 					var message = string.Format(
 						"New versions of the Diagnostic Tool {0} is available. Do you want to download it?",
-						diagnosticVersion.Result.Version, diagnosticVersion.Result.DownloadUrl);
+						diagnosticVersion.Result.Version);
 					btnDownloadNewVersion.Visibility = Visibility.Visible;
 					newVersionDownloadLink = diagnosticVersion.Result.DownloadUrl;
 					if (MessageBox.Show(message, "Diagnostic Tool Upgrade", MessageBoxButton.YesNo, MessageBoxImage.Exclamation) ==
