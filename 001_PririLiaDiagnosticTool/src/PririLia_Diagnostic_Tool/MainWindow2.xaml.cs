@@ -425,7 +425,7 @@ namespace Serial_Communication_WPF
 
 		private List<Firmware> GetFirmware(string type)
 		{
-			var retFirmware = new ApiManager().GeFirmwares(type);
+			var retFirmware = new ApiManager().GetFirmwares(type);
 			if (retFirmware != null)
 			{
 				comBoxFirmware.Items.Clear();

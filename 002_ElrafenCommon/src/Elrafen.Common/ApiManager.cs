@@ -38,7 +38,7 @@ namespace Elrafen.Common
 
             return new ApiDiagnosticVersionDto { Success = false };
         }
-        public List<Firmware> GeFirmwares(string deviceType)
+        public List<Firmware> GetFirmwares(string deviceType)
         {
             var client = new RestClient(_baseUrl);
             var request = new RestRequest("/api/services/app/DiagnosticTool/GetFirmwares");

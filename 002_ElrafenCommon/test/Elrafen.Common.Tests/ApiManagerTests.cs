@@ -65,12 +65,12 @@ namespace Elrafen.Common.Tests
         [Fact]
         public void FirmwaresAreThoseOfTheGivenType()
         {
-            var firmwares = new ApiManager().GeFirmwares("V3S25");
+            var firmwares = new ApiManager().GetFirmwares("V3S25");
             Assert.True(firmwares.Count >= 2);
             Assert.All(firmwares, f => Assert.Equal("V3S25", f.DeviceType));
             Assert.Contains(firmwares, f => f.PreRelease && f.ToString() == f.VersionFormated + " - Prerelease");
 
-            Assert.Empty(new ApiManager().GeFirmwares("UNKNOWN"));
+            Assert.Empty(new ApiManager().GetFirmwares("UNKNOWN"));
         }
 
         [Fact]

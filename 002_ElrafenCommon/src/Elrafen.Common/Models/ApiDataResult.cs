@@ -47,11 +47,11 @@ namespace Elrafen.Common.Models
     }
     public class ApiDiagnosticVersionDto
     {
-        public ApiDiagnosticVersionRestulDto Result { get; set; }
+        public ApiDiagnosticVersionResultDto Result { get; set; }
         public bool Success { get; set; }
     }
 
-    public class ApiDiagnosticVersionRestulDto
+    public class ApiDiagnosticVersionResultDto
     {
         public string Version { get; set; }
         public string DownloadUrl { get; set; }
@@ -89,11 +89,11 @@ namespace Elrafen.Common.Models
 
         public override string ToString()
         {
-            var arg = VersionFormated;
+            var text = VersionFormated;
             if (PreRelease)
-                arg += " - Prerelease";
+                text += " - Prerelease";
 
-            return arg;
+            return text;
         }
     }
     public class GetScaleCalibrationRequestInput
