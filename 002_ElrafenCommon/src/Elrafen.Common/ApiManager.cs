@@ -86,7 +86,6 @@ namespace Elrafen.Common
         public ApiScaleCalibrationResult GetScaleCalibration(ScaleCalibrationInput input, string token)
         {
             var client = new RestClient(_baseUrl);
-            GetScaleCalibrationRequestInput request1 = new GetScaleCalibrationRequestInput() { DeviceUniqueId = input.DeviceUniqueId, ScaleNumber = input.ScaleNumber };
             var request = new RestRequest("/api/services/app/DiagnosticTool/GetScaleCalibration");
             request.Method = Method.GET;
 

@@ -13,7 +13,7 @@ namespace Elrafen.Common
         }
         public List<string> GetPorts()
         {
-            return SerialPort.GetPortNames().ToList<string>();
+            return SerialPort.GetPortNames().ToList();
         }
     }
 }

@@ -67,7 +67,7 @@ namespace Elrafen.Common.Models
             {
                 return new DataResult<T>() { Status = BusinessResultStatus.Success, _data = data, Message = message };
             }
-            public static DataResult<T> GetNewSuccess(string message)
+            public static new DataResult<T> GetNewSuccess(string message)
             {
                 return new DataResult<T>() { Status = BusinessResultStatus.Success, Message = message };
             }
